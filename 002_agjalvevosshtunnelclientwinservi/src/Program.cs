@@ -79,15 +79,14 @@ namespace ag.jalvevo.sshtunnel.client.win.service
             string portAsString = config.GetValue<string>("port", "5000");
 
             int port;
-            // The URL is built from the raw setting string, not the parsed number, so text that
-            // parses (such as " 5000" or "+5000") is passed through unchanged; a value that fails
-            // to parse leaves the service running with no web host or connections.
+            // A value that fails to parse leaves the service running with no web host or
+            // connections.
             if (int.TryParse(portAsString, out port))
             {
                 host = new WebHostBuilder()
                 .UseKestrel()
                 .UseStartup<Startup>()
-                .UseUrls($"http://localhost:{portAsString}")
+                .UseUrls($"http://localhost:{port}")
                 .ConfigureServices(services => ConfigureServices(services))
                 .Build();
                 Log.Information("built WebHost");
