@@ -51,7 +51,7 @@ namespace ag.jalvevo.sshtunnel.client.win.tests
             Assert.False(connection.IsConnected);
             Assert.NotNull(connection.Message);
 
-            status = connector.addPortForward("127.0.0.1", 3, 8080, "web", connection.ConfigId);
+            connector.addPortForward("127.0.0.1", 3, 8080, "web", connection.ConfigId);
             var forward = connection.Forwards.Single();
             Assert.Equal(("web", "127.0.0.1", 8080, 10073), (forward.Name, forward.Host, forward.ForwardedPort, forward.BoundPort));
             Assert.True(connector.removePortForward(forward.Id).lastChange.Success);
