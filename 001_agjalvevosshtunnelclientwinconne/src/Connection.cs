@@ -89,7 +89,7 @@ namespace ag.jalvevo.sshtunnel.client.win.connectorservice
 
         public void Stop()
         {
-            Forwards.Where(f => f.ActiveForwarding != null).ToList().ForEach(Deactivate);
+            Forwards.ForEach(Deactivate);
             _client.Disconnect();
             Message = "Stopped";
         }
@@ -101,10 +101,7 @@ namespace ag.jalvevo.sshtunnel.client.win.connectorservice
         {
             foreach (var removed in Forwards.Where(f => !config.Fowards.Any(fe => fe.Id == f.Id)).ToList())
             {
-                if (removed.ActiveForwarding != null)
-                {
-                    Deactivate(removed);
-                }
+                Deactivate(removed);
                 Forwards.Remove(removed);
             }
             foreach (var added in config.Fowards.Where(fe => !Forwards.Any(f => f.Id == fe.Id)).Select(NewForward).ToList())
@@ -122,8 +119,15 @@ namespace ag.jalvevo.sshtunnel.client.win.connectorservice
             return new Forward(forward, _config.User.CustomerNumber, _loggerFactory.CreateLogger<Forward>());
         }
 
+        /// <summary>
+        /// Forward.Deactivate throws on a forward never activated, so those are passed over.
+        /// </summary>
         private void Deactivate(Forward forward)
         {
+            if (forward.ActiveForwarding == null)
+            {
+                return;
+            }
             _client.RemoveForwardedPort(forward.ActiveForwarding);
             forward.Deactivate();
         }
