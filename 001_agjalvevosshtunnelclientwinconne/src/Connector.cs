@@ -89,9 +89,8 @@ namespace ag.jalvevo.sshtunnel.client.win.connectorservice
                     Name = Displayname
                 });
                 Config.SaveChanges();
-                // Fresh untracked copy with the new forward is handed to the running connection.
-                // If no active connection has this id, co is null and Update throws after the row
-                // is already saved.
+                // Fresh untracked copy with the new forward is handed to the running connection,
+                // if one has this id; a stored one that isn't running takes it when it is loaded.
                 var co = ActiveConnectionById(ConnectionID);
                 var e = Config.Connections
                             .Include(c => c.User)
@@ -99,7 +98,7 @@ namespace ag.jalvevo.sshtunnel.client.win.connectorservice
                             .Include(c => c.Fowards)
                             .AsNoTracking()
                             .Single(c => c.Id == ConnectionID);
-                co.Update(e);
+                co?.Update(e);
                 return getStatus(true, "Portforward added");
             }
             catch (Exception E)
@@ -193,7 +192,7 @@ namespace ag.jalvevo.sshtunnel.client.win.connectorservice
                             .Include(c => c.Fowards)
                             .AsNoTracking()
                             .Single(c => c.Id == connectionId);
-                connection.Update(e);
+                connection?.Update(e);
                 return getStatus(true, "Portforward removed");
             }
             catch (Exception E)

@@ -16,7 +16,7 @@ namespace ag.jalvevo.sshtunnel.client.win.connectorservice
         private ForwardedPortRemote _activeForward;
         private int _boundPort;
         private ILogger<Forward> _logger;
-        private IDisposable _logScope;
+        private object _logScope;
 
         public Forward(ForwardEntity config, int _CustNr, ILogger<Forward> logger)
         {
@@ -27,21 +27,21 @@ namespace ag.jalvevo.sshtunnel.client.win.connectorservice
             // the next customer's index 0.
             _boundPort = 10000 + _custNr * 10 + _config.PortIndex;
             _logger = logger;
-            // Scope stays open for the object's lifetime so every log line from this forward
-            // carries its customer, relay and ports. It needs Connection, User and Relay loaded on
-            // the entity.
-            _logScope = _logger.BeginScope(new
+            // Scope values that every log line from this forward carries: its customer, relay and
+            // ports. It needs Connection, User and Relay loaded on the entity.
+            _logScope = new
             {
                 custnr = config.Connection.User.CustomerNumber,
                 relay = config.Connection.Relay.Displayname,
                 forward = config.Name,
                 bind_port_index = config.PortIndex,
                 target_port = config.ForwardedPort
-            });
+            };
         }
 
         public void Activate(SshClient targetClient)
         {
+            using var scope = _logger.BeginScope(_logScope);
             try
             {
                 // Activating twice throws away the earlier port object first, so only one remote
@@ -74,6 +74,7 @@ namespace ag.jalvevo.sshtunnel.client.win.connectorservice
 
         public void Deactivate()
         {
+            using var scope = _logger.BeginScope(_logScope);
             // Assumes Activate succeeded earlier; calling this with no active forward throws.
             if (_activeForward.IsStarted)
             {
@@ -98,6 +99,7 @@ namespace ag.jalvevo.sshtunnel.client.win.connectorservice
         /// </summary>
         private void Forward_Exception(object sender, ExceptionEventArgs e)
         {
+            using var scope = _logger.BeginScope(_logScope);
             _logger.LogError(0, e.Exception, $"Forward error occurred");
             Message = e.Exception.Message;
         }
