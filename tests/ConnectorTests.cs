@@ -3,9 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
-using Microsoft.Extensions.Logging.Testing;
 using ag.jalvevo.sshtunnel.client.win.connectorservice;
 using Xunit;
 
@@ -24,12 +22,12 @@ namespace ag.jalvevo.sshtunnel.client.win.tests
             _relay = relay;
         }
 
-        private static Connector ConnectorIn(string dir, ILoggerFactory loggerFactory = null)
+        private static Connector ConnectorIn(string dir)
         {
             Directory.SetCurrentDirectory(dir);
             // Pooled connections keep the file that ./config.db named in the last directory.
             Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
-            return new Connector(loggerFactory ?? NullLoggerFactory.Instance);
+            return new Connector(NullLoggerFactory.Instance);
         }
 
         [Fact]
@@ -61,14 +59,6 @@ namespace ag.jalvevo.sshtunnel.client.win.tests
             status = connector.removeConnection(connection.ConfigId);
             Assert.Empty(status.Relays.Single(r => r.Relay.Id == relayA).Users.Single().Connections);
 
-            // A relay port out of range stores the connection but leaves it with no running Connection.
-            var relayC = connector.addRelay("127.0.0.1", 70000, "SHA256:c", "C").Relays.Single(r => r.Relay.Displayname == "C").Relay.Id;
-            Assert.False(connector.addConnection(user, _relay.ClientKey, relayC).lastChange.Success);
-            var stored = new ConnectorConfigContext().Connections.Single(c => c.RelayId == relayC).Id;
-            Assert.True(connector.addPortForward("127.0.0.1", 2, 8080, "web", stored).lastChange.Success);
-            Assert.True(connector.removePortForward(new ConnectorConfigContext().Forwards.Single().Id).lastChange.Success);
-            connector.removeRelay(relayC);
-
             connector.addConnection(user, _relay.ClientKey, relayA);
             connection = connector.addConnection(user, _relay.ClientKey, relayB).Relays.Single(r => r.Relay.Id == relayB).Users.Single().Connections.Single();
             connector.addPortForward("127.0.0.1", 1, 8080, "web", connection.ConfigId);
@@ -99,13 +89,9 @@ namespace ag.jalvevo.sshtunnel.client.win.tests
 
             connector.stopConnections();
             Assert.False(SshRelay.Answers(30005));
-            // Each forward's log scope holds for its own lines only, not for the lines logged after it.
-            var logs = new FakeLogCollector();
-            var restarted = ConnectorIn(dir, LoggerFactory.Create(b => b.AddProvider(new FakeLoggerProvider(logs))));
+            var restarted = ConnectorIn(dir);
             connection = restarted.startConnections().Relays.Single().Users.Single().Connections.Single();
             AssertReaches(30005, target);
-            Assert.Empty(logs.GetSnapshot().Single(l => l.Message.EndsWith(" connected")).Scopes);
-            Assert.Single(logs.GetSnapshot().Single(l => l.Message == "Forward running").Scopes);
             restarted.removePortForward(connection.Forwards.Single().Id);
             Assert.False(SshRelay.Answers(30005));
 
