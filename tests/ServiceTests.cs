@@ -15,7 +15,7 @@ namespace ag.jalvevo.sshtunnel.client.win.tests
     public class ServiceTests
     {
         private static readonly string ServiceDir = AppContext.BaseDirectory.Replace(
-            Path.Combine("tests", "bin"), Path.Combine("002_agjalvevosshtunnelclientwinservi", "src", "bin"));
+            Path.Combine("tests", "bin"), Path.Combine("ag.jalvevo.sshtunnel.client.win.service", "bin"));
 
         private static Process StartService(string port)
         {
