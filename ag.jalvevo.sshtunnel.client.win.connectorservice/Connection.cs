@@ -25,7 +25,7 @@ namespace ag.jalvevo.sshtunnel.client.win.connectorservice
             _config = config;
             _loggerFactory = loggerFactory;
             _logger = loggerFactory.CreateLogger<Connection>();
-            Forwards = config.Fowards.Select(NewForward).ToList();
+            Forwards = config.Forwards.Select(NewForward).ToList();
             _client = new SshClient(config.Relay.Host, config.Relay.Port, config.User.Name, GetPrivateKeyFile(config.PrivateKey));
             // Only a relay whose host key has the stored fingerprint is trusted.
             _client.HostKeyReceived += (sender, e) =>
@@ -99,12 +99,12 @@ namespace ag.jalvevo.sshtunnel.client.win.connectorservice
         /// </summary>
         public void Update(ConnectionEntity config)
         {
-            foreach (var removed in Forwards.Where(f => !config.Fowards.Any(fe => fe.Id == f.Id)).ToList())
+            foreach (var removed in Forwards.Where(f => !config.Forwards.Any(fe => fe.Id == f.Id)).ToList())
             {
                 Deactivate(removed);
                 Forwards.Remove(removed);
             }
-            foreach (var added in config.Fowards.Where(fe => !Forwards.Any(f => f.Id == fe.Id)).Select(NewForward).ToList())
+            foreach (var added in config.Forwards.Where(fe => !Forwards.Any(f => f.Id == fe.Id)).Select(NewForward).ToList())
             {
                 Forwards.Add(added);
                 if (_client.IsConnected)

@@ -20,7 +20,7 @@ namespace ag.jalvevo.sshtunnel.client.win.connectorservice
         /// Read as a navigation property by every Include in Connector, so renaming it means
         /// changing those too.
         /// </summary>
-        public List<ForwardEntity> Fowards { get; set; }
+        public List<ForwardEntity> Forwards { get; set; }
         /// <summary>
         /// the User that will be available on the relay server
         /// </summary>

@@ -26,7 +26,7 @@ namespace ag.jalvevo.sshtunnel.client.win.connectorservice
             // is read.
             Config.Database.Migrate();
             // populate active connections
-            foreach (var c in Config.Connections.Include(c => c.User).Include(c => c.Relay).Include(c => c.Fowards).AsNoTracking())
+            foreach (var c in Config.Connections.Include(c => c.User).Include(c => c.Relay).Include(c => c.Forwards).AsNoTracking())
             {
                 try
                 {
@@ -62,7 +62,7 @@ namespace ag.jalvevo.sshtunnel.client.win.connectorservice
                 var co = new Connection(Config.Connections
                                           .Include(c => c.User)
                                           .Include(c => c.Relay)
-                                          .Include(c => c.Fowards)
+                                          .Include(c => c.Forwards)
                                           .Single(c => c.Id == connID),
                                           _loggerFactory);
                 ActiveConnections.Add(co);
@@ -95,7 +95,7 @@ namespace ag.jalvevo.sshtunnel.client.win.connectorservice
                 var e = Config.Connections
                             .Include(c => c.User)
                             .Include(c => c.Relay)
-                            .Include(c => c.Fowards)
+                            .Include(c => c.Forwards)
                             .AsNoTracking()
                             .Single(c => c.Id == ConnectionID);
                 co?.Update(e);
@@ -189,7 +189,7 @@ namespace ag.jalvevo.sshtunnel.client.win.connectorservice
                 var e = Config.Connections
                             .Include(c => c.User)
                             .Include(c => c.Relay)
-                            .Include(c => c.Fowards)
+                            .Include(c => c.Forwards)
                             .AsNoTracking()
                             .Single(c => c.Id == connectionId);
                 connection?.Update(e);
