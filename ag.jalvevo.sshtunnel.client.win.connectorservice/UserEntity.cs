@@ -15,11 +15,4 @@ namespace ag.jalvevo.sshtunnel.client.win.connectorservice
         /// </summary>
         public List<ConnectionEntity> Connections { get; set; }
     }
-
-    internal class RequiredAttribute : Attribute
-    {
-        public RequiredAttribute()
-        {
-        }
-    }
 }
