@@ -6,12 +6,12 @@ using Microsoft.EntityFrameworkCore;
 
 namespace ag.jalvevo.sshtunnel.client.win.connectorservice
 {
+    /// <summary>
+    /// Owns one database context for its whole life and keeps the running Connection objects in
+    /// step with the stored rows.
+    /// </summary>
     public partial class Connector : IConnector
     {
-        /// <summary>
-        /// Owns one database context for its whole life and keeps the running Connection objects in
-        /// step with the stored rows.
-        /// </summary>
         private readonly ILogger<Connector> _logger;
         private ConnectorConfigContext Config;
         private List<Connection> ActiveConnections = new List<Connection>();

@@ -9,7 +9,7 @@ namespace ag.jalvevo.sshtunnel.client.win.connectorservice
     public class RelayEntity
     {
         /// <summary>
-        /// Prim ary key for Entity Framework
+        /// Primary key for Entity Framework
         /// </summary>
         public Guid Id { get; set; }
 
